@@ -1,0 +1,30 @@
+using ClientPlugins.Timelines.GoogleCalendar;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ManicTime;
+using Microsoft.Extensions.DependencyInjection;
+using System.Collections.Immutable;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
+{
+    private readonly Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager.PluginContext _pluginContext;
+
+    public GoogleCalendarPluginServiceConfigurator(
+        Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager.PluginContext pluginContext)
+    {
+        _pluginContext = pluginContext;
+    }
+
+    public void ConfigureServices(IServiceCollection services)
+    {
+        // The calendar service is built here, once, from the plugin's content directory, so every
+        // consumer shares that single instance and its path.
+        services.AddSingleton(new GoogleCalendarService(_pluginContext.ContentDir));
+        // The container creates these three on first request and reuses them afterward, so any
+        // state they keep persists for the plugin's lifetime.
+        services.AddSingleton<GoogleCalendarImporter>();
+        services.AddSingleton<GoogleCalendarDayViewLoader>();
+        services.AddSingleton<GoogleCalendarActivityFetcher>();
+    }
+}

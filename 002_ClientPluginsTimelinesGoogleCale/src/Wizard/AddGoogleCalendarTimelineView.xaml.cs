@@ -1,0 +1,20 @@
+using System.Windows;
+using System.Windows.Controls;
+using Oblatix.ManicTime.Client.Main.Views;
+using Oblatix.ManicTime.Plugins.Timelines;
+
+namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
+{
+    /// <summary>
+    /// Interaction logic for AddGoogleCalendarTimelineView.xaml
+    /// </summary>
+    public partial class AddGoogleCalendarTimelineView : ViewControl
+    {
+        public AddGoogleCalendarTimelineView()
+        {
+            // Loads the XAML and creates AuthorizeBtn; named elements are unusable before this
+            // call.
+            InitializeComponent();
+        }
+    }
+}
