@@ -15,7 +15,7 @@ namespace Plugins.Socket
         public static LruCache<int?, BrowserMessage> DocumentCacheById { get; private set; }
         public static LruCache<string, BrowserMessage> DocumentCacheByProcessName { get; private set; }
 
-        private int _port;
+        private int _port = ServerPort;
         private WebSocketServer _server;
        
         public DocumentSocketServer()

@@ -1,0 +1,57 @@
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Plugins.Acrobat;
+using Plugins.CustomTitle;
+using Plugins.Socket;
+using WebSocketSharp;
+using Xunit;
+
+namespace Tests;
+
+public class DocumentTrackerTests
+{
+    [Fact]
+    public void Parts_RegisterRetrieversInCallOrder_AndStatusProvider()
+    {
+        using var host = new TestHost(typeof(CustomTitlePlugin).Assembly, typeof(AcrobatRetreiver).Assembly,
+            typeof(SocketDocumentRetreiver).Assembly);
+        Assert.Equal(new[] { typeof(AcrobatRetreiver), typeof(SocketDocumentRetreiver), typeof(CustomTitleRetreiver) },
+            host.Loader.DocumentRetreivers.Select(r => r.GetType()));
+        Assert.IsType<SocketStatusProvider>(Assert.Single(host.Loader.StatusProviders));
+    }
+
+    [Fact]
+    public void Acrobat_GivesNoDocument_ForOtherProcess_NorWithoutCom()
+    {
+        using var host = new TestHost(typeof(AcrobatRetreiver).Assembly);
+        Assert.Null(host.Loader.GetDocument(new ApplicationInfo { ProcessName = "notepad", WindowTitle = "a.pdf" }));
+        Assert.Null(host.Loader.GetDocument(new ApplicationInfo { ProcessName = "acrord32", WindowTitle = "a.pdf" }));
+    }
+
+    [Fact]
+    public void Socket_KeepsBrowserMessages_ForDocumentsAndStatus()
+    {
+        using var host = new TestHost(typeof(SocketDocumentRetreiver).Assembly);
+        using var client = new WebSocket($"ws://127.0.0.1:{DocumentSocketServer.ServerPort}/");
+        client.Connect();
+        client.Send("{\"ProcessId\":4242,\"ProcessName\":\"chrome\",\"Url\":\"https://example.org/a/page\",\"Title\":\"Page\",\"IsPrivate\":true}");
+        client.Send("{\"ProcessName\":\"Firefox\",\"Url\":\"https://mozilla.org/\",\"IsPrivate\":false}");
+        client.Send("{\"ProcessId\":4343,\"DocumentType\":\"FilePath\",\"Document\":\"/home/user/report.pdf\"}");
+        client.Send("{\"ProcessId\":4444,\"DocumentType\":\"Email\",\"Document\":\"inbox\"}");
+        DocumentInfo Document(string name, int id) => host.Loader.GetDocument(new ApplicationInfo { ProcessName = name, ProcessId = id });
+        TestHost.WaitFor(() => Document("x", 4444) != null);
+
+        var url = Document("chrome", 4242);
+        Assert.Equal(("example.org", "https://example.org/a/page", "Url", "Page"),
+            (url.DocumentGroupName, url.DocumentName, url.DocumentType, url.Title));
+        Assert.Equal("mozilla.org", Document("m1_browser", 1).DocumentGroupName);
+        Assert.Equal(("report.pdf", "/home/user/report.pdf"), (Document("x", 4343).DocumentGroupName, Document("x", 4343).DocumentName));
+        Assert.Equal(("inbox", "Email"), (Document("x", 4444).DocumentGroupName, Document("x", 4444).DocumentType));
+        Assert.Null(Document("notepad", 1));
+
+        ApplicationStatus? Status(string name, int id) => host.Loader.GetStatus(new ActiveProcess { ProcessName = name, ProcessId = id });
+        Assert.Equal(ApplicationStatus.Private, Status("chrome", 4242));
+        Assert.Equal(ApplicationStatus.Neutral, Status("firefox", 7));
+        Assert.Null(Status("notepad", 1));
+    }
+}
