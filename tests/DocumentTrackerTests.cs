@@ -8,13 +8,25 @@ using Xunit;
 
 namespace Tests;
 
-public class DocumentTrackerTests
+/// <summary>
+/// The three document trackers, loaded once: the socket server listens on its fixed port for the
+/// life of the process.
+/// </summary>
+public sealed class DocumentTrackersFixture : IDisposable
 {
+    public TestHost Host { get; } = new(typeof(CustomTitlePlugin).Assembly, typeof(AcrobatRetreiver).Assembly,
+        typeof(SocketDocumentRetreiver).Assembly);
+
+    public void Dispose() => Host.Dispose();
+}
+
+public class DocumentTrackerTests(DocumentTrackersFixture fixture) : IClassFixture<DocumentTrackersFixture>
+{
+    private readonly TestHost host = fixture.Host;
+
     [Fact]
     public void Parts_RegisterRetrieversInCallOrder_AndStatusProvider()
     {
-        using var host = new TestHost(typeof(CustomTitlePlugin).Assembly, typeof(AcrobatRetreiver).Assembly,
-            typeof(SocketDocumentRetreiver).Assembly);
         Assert.Equal(new[] { typeof(AcrobatRetreiver), typeof(SocketDocumentRetreiver), typeof(CustomTitleRetreiver) },
             host.Loader.DocumentRetreivers.Select(r => r.GetType()));
         Assert.IsType<SocketStatusProvider>(Assert.Single(host.Loader.StatusProviders));
@@ -23,7 +35,6 @@ public class DocumentTrackerTests
     [Fact]
     public void Acrobat_GivesNoDocument_ForOtherProcess_NorWithoutCom()
     {
-        using var host = new TestHost(typeof(AcrobatRetreiver).Assembly);
         Assert.Null(host.Loader.GetDocument(new ApplicationInfo { ProcessName = "notepad", WindowTitle = "a.pdf" }));
         Assert.Null(host.Loader.GetDocument(new ApplicationInfo { ProcessName = "acrord32", WindowTitle = "a.pdf" }));
     }
@@ -31,7 +42,6 @@ public class DocumentTrackerTests
     [Fact]
     public void Socket_KeepsBrowserMessages_ForDocumentsAndStatus()
     {
-        using var host = new TestHost(typeof(SocketDocumentRetreiver).Assembly);
         using var client = new WebSocket($"ws://127.0.0.1:{DocumentSocketServer.ServerPort}/");
         client.Connect();
         client.Send("{\"ProcessId\":4242,\"ProcessName\":\"chrome\",\"Url\":\"https://example.org/a/page\",\"Title\":\"Page\",\"IsPrivate\":true}");

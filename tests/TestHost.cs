@@ -1,5 +1,6 @@
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Xunit;
 
@@ -32,6 +33,14 @@ public sealed class TestHost : IDisposable
         {
             Thread.Sleep(50);
         }
+    }
+
+    /// <summary>Times in the tests are written for a machine whose clock is on UTC.</summary>
+    [ModuleInitializer]
+    internal static void UseUtcClock()
+    {
+        Environment.SetEnvironmentVariable("TZ", "UTC");
+        TimeZoneInfo.ClearCachedData();
     }
 
     public void Dispose()

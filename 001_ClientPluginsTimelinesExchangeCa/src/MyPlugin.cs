@@ -8,12 +8,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
     using Exchange365WS;
 
-    using Finkit.ManicTime.Client.ActivityTimelines;
     using Finkit.ManicTime.Client.Plugins;
     using Finkit.ManicTime.Client.Views;
     using Finkit.ManicTime.Client.Views.DayView;
     using Finkit.ManicTime.Common;
-    using Finkit.ManicTime.DataAccess.Common.Model;
     using Finkit.ManicTime.Plugins;
     using Finkit.ManicTime.Plugins.Activities;
     using Finkit.ManicTime.Plugins.Groups;

@@ -53,7 +53,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 // Seed from the stored credentials so the before-access callback can load
                 // previously saved tokens into this fresh client.
-                cache = globalCredentials.cache;
+                cache = globalCredentials.SerializedTokenCache;
 
                 if (shouldAuthenticate)
                     await AuthenticateAsync(cancellationToken).ConfigureAwait(false);

@@ -1,6 +1,13 @@
-using Oblatix.ManicTime.Client.Main.Logic;
-using Oblatix.ManicTime.Client.Timelines.Messaging;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Logic;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Helpers;
 
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
@@ -38,6 +45,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// </summary>
         private readonly DataAccessApi dataAccessApi;
 
+        private readonly GlobalAppSettings globalAppSettings;
+
+        /// <summary>
+        /// Decrypts the stored password of a legacy timeline.
+        /// </summary>
+        private readonly IPE ipe;
+
         /// <summary>
         /// Initializes a new instance of the <see cref="Office365CalendarService"/> class.
         /// </summary>
@@ -53,16 +67,55 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// <param name="dataAccessApi">
         /// The data access API to use for accessing calendar data in Office 365.
         /// </param>
+        /// <param name="globalAppSettings">The settings that give the day-start shift.</param>
+        /// <param name="ipe">Decrypts the stored password of a legacy timeline.</param>
         public Office365CalendarService(
             Office365Credentials globCredentials,
             Office365Authentication authentication,
             TimelinesMessageClient timelinesMessageClient,
-            DataAccessApi dataAccessApi)
+            DataAccessApi dataAccessApi,
+            GlobalAppSettings globalAppSettings,
+            IPE ipe)
         {
             this.globCredentials = globCredentials;
             this.authentication = authentication;
             this.timelinesMessageClient = timelinesMessageClient;
             this.dataAccessApi = dataAccessApi;
+            this.globalAppSettings = globalAppSettings;
+            this.ipe = ipe;
+        }
+
+        /// <summary>
+        /// Retrieves the activities of an exchange calendar timeline, day by day, for the days from
+        /// <paramref name="startDate"/> to <paramref name="endDate"/>.
+        /// </summary>
+        /// <param name="entityFactory">Creates the timeline's groups and activities.</param>
+        /// <param name="timeline">The <see cref="ExchangeCalendarTimeline"/> to read.</param>
+        /// <param name="startDate">The first day.</param>
+        /// <param name="endDate">The last day.</param>
+        /// <returns>The activities of every day, a day's events clipped to that day.</returns>
+        public IEnumerable<Activity> GetActivities(
+            ITimelineEntityFactory entityFactory, Timeline timeline, int startDate, int endDate)
+        {
+            var calendarTimeline = (ExchangeCalendarTimeline)timeline;
+
+            // The timeline's own sign-in replaces the shared one, so its token is the one used.
+            if (calendarTimeline.AccessToken is not null)
+            {
+                this.globCredentials.SetGlobalCredentialsFromTimelineOptions(calendarTimeline);
+            }
+
+            var dayStartShift = this.globalAppSettings.GetSnapshot().GetDayStartShift();
+            return Enumerable.Range(startDate, Math.Max(0, endDate - startDate + 1)).SelectMany(day =>
+                ExchangeCalendarImporter.GetEvents(
+                    calendarTimeline,
+                    () => entityFactory.Create<Group>(timeline),
+                    () => entityFactory.Create<Activity>(timeline),
+                    day.AsStartDateTime(dayStartShift),
+                    day.AsEndDateTime(dayStartShift),
+                    this,
+                    this.ipe.Decrypt,
+                    dayStartShift));
         }
 
         /// <summary>
@@ -174,7 +227,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 // With no token cache there is nothing to refresh silently, so a full sign-in is
                 // done instead.
-                if (this.globCredentials.TokenCache == null)
+                if (this.globCredentials.SerializedTokenCache == null)
                 {
                     await this.authentication.AuthenticateAsync(cancellationToken).ConfigureAwait(false);
                 }
@@ -201,7 +254,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // The token cache bytes are widened to ints one per element, so a 3-byte cache becomes
             // an int array of length 3; this runs only after a sign-in or refresh, when the cache
             // is expected to be set.
-            timeline.SerializedTokenCache = this.globCredentials.TokenCache.Select(x => (int)x).ToArray();
+            timeline.SerializedTokenCache = this.globCredentials.SerializedTokenCache.Select(x => (int)x).ToArray();
             timeline.ValidUntilUtc = this.globCredentials.ValidUntilUtc.FormatIso8601();
             // Blocks on the save result, so this runs synchronously inside the async refresh path;
             // the returned timestamp is copied back so the in-memory timeline matches the saved

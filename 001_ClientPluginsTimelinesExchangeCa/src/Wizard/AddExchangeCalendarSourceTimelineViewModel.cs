@@ -10,6 +10,7 @@ using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Localization;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
+using ManicTime.Office365Calendar;
 using System.Globalization;
 using System.Collections.Concurrent;
 
@@ -275,8 +276,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             try
             {
-                var timeline = (State.EditedTimeline is null ? (ExchangeCalendarTimeline)timelineFactory.Create(ExchangeCalendarPluginServiceConfigurator.Id, ExchangeCalendarTimeline.TimelineType) : (ExchangeCalendarTimeline)State.EditedTimeline);
-                timeline.SourceTypeName = ExchangeCalendarPluginServiceConfigurator.Id;
+                var timeline = (State.EditedTimeline is null ? (ExchangeCalendarTimeline)timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.SourceTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName) : (ExchangeCalendarTimeline)State.EditedTimeline);
+                timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
 
                 timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["TimelineTypeDisplay_ExchangeCalendar"] : Title;
                 // The interval is read as whole seconds. For example, "300" gives a five-minute
@@ -294,7 +295,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     timeline.Properties.TryRemove("accountInfoSerializedCredentialsFormat", out _);
                     timeline.AccessToken = credentials.AccessToken;
                     timeline.ValidUntilUtc = credentials.ValidUntilUtc.FormatIso8601();
-                    timeline.SerializedTokenCacheFormat = credentials.AccountInfoSerializedFormat;
+                    timeline.SerializedTokenCacheFormat = credentials.SerializedTokenCacheFormat;
                     // Each cache byte is widened to an int before it is stored on the timeline.
                     timeline.SerializedTokenCache = credentials.SerializedTokenCache.Select(d => (int)d).ToArray();
                 }
