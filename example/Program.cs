@@ -11,6 +11,7 @@ var dataDir = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "plug
 using var loader = new PluginLoader(dataDir, new[]
 {
     typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin).Assembly,
+    typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin).Assembly,
     typeof(Plugins.Acrobat.AcrobatRetreiver).Assembly,
     typeof(Plugins.CustomTitle.CustomTitlePlugin).Assembly,
     typeof(Plugins.Socket.SocketDocumentRetreiver).Assembly,

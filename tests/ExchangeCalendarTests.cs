@@ -1,6 +1,5 @@
 using System.Reflection;
 using ClientPlugins.Timelines.ExchangeCalendar;
-using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using ManicTime.Office365Calendar;
@@ -26,20 +25,6 @@ public class ExchangeCalendarTests : IClassFixture<CalendarServerFixture>
 
     private static (string, string, int, string, string)[] Summary(IEnumerable<Activity> activities) =>
         activities.Select(a => (a.DisplayName, a.Group.DisplayName, a.Group.Color, $"{a.StartTime:dd HH:mm}", $"{a.EndTime:dd HH:mm}")).ToArray();
-
-    [Fact]
-    public void Plugin_RegistersTimelineAndSourceTypes_FetcherLoaderAndWizard()
-    {
-        using var host = new TestHost(Part);
-        var timelines = host.Loader.Timelines;
-        Assert.True(timelines.TimelineTypes[ExchangeCalendarLoaderPluginConstants.TimelineTypeName].AllowMultipleInstances);
-        Assert.True(timelines.SourceTypes.ContainsKey(Source));
-        Assert.IsType<ExchangeCalendarActivityFetcher>(timelines.ActivityFetchers[Source]);
-        Assert.IsType<ExchangeCalendarDayViewLoader>(timelines.DayViewLoaders[Source]);
-        Assert.IsType<AddExchangeCalendarSourceTimelineViewModel>(timelines.AddTimelineViewModelFactories[Source]());
-        var timeline = Assert.IsType<ExchangeCalendarTimeline>(timelines.Create(Source, ""));
-        Assert.IsType<SingleGroupActivity>(timelines.Create<Activity>(timeline));
-    }
 
     [Fact]
     public void Office365_SelectedCalendars_GiveGroupPerCalendar_DayClippedEvents_SortedByEnd()

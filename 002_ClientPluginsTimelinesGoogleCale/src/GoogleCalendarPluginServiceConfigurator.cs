@@ -1,6 +1,7 @@
 using ClientPlugins.Timelines.GoogleCalendar;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
+using ManicTime.GoogleCalendar;
 using Microsoft.Extensions.DependencyInjection;
 using System.Collections.Immutable;
 
@@ -26,5 +27,8 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
         services.AddSingleton<GoogleCalendarImporter>();
         services.AddSingleton<GoogleCalendarDayViewLoader>();
         services.AddSingleton<GoogleCalendarActivityFetcher>();
+
+        // Transient, so each opening of the add-timeline wizard gets a fresh view model.
+        services.AddTransient<Wizard.AddGoogleCalendarTimelineViewModel>();
     }
 }

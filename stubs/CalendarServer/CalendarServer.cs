@@ -1,9 +1,11 @@
-// Stand-in for the calendar services: serves the Microsoft Graph calendar calls and the Exchange
-// Web Services FindItem call from the calendars and events of a JSON data file, on a loopback
-// address. Graph calls need a bearer token; EWS needs the data file's login and password.
+// Stand-in for the calendar services: serves the Microsoft Graph calendar calls, the Exchange Web
+// Services FindItem call and the Google Calendar calls from the calendars and events of a JSON data
+// file, on a loopback address. Graph and Google calls need a bearer token; EWS needs the data
+// file's login and password.
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Xml.Linq;
 
 namespace CalendarServer;
@@ -43,13 +45,11 @@ public static class StandInServer
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls(url);
         builder.Logging.ClearProviders();
+        // Like the real services, a field without a value is left out.
+        builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull);
         var app = builder.Build();
 
-        var graph = app.MapGroup("/me").AddEndpointFilter(async (context, next) =>
-            context.HttpContext.Request.Headers.Authorization.ToString() is var header
-            && header.StartsWith("Bearer ") && header.Length > "Bearer ".Length
-                ? await next(context)
-                : Results.Unauthorized());
+        var graph = app.MapGroup("/me").AddEndpointFilter(RequireBearerToken);
         graph.MapGet("/calendars", () => new
         {
             value = data.Calendars.Select(c => new { id = c.Id, name = c.Name, hexColor = c.Color, isDefaultCalendar = c.IsDefault }),
@@ -71,6 +71,27 @@ public static class StandInServer
                 })
                 : Results.NotFound());
         graph.MapGet("/mailboxSettings", () => new { timeZone = data.MailboxTimeZone });
+
+        var google = app.MapGroup("/calendar/v3").AddEndpointFilter(RequireBearerToken);
+        google.MapGet("/users/me/calendarList", () => new
+        {
+            items = data.Calendars.Select(c => new { id = c.Id, summary = c.Name, backgroundColor = c.Color }),
+        });
+        google.MapGet("/calendars/{id}/events", (string id, string timeMin, string timeMax) =>
+            data.Calendars.FirstOrDefault(c => c.Id == id) is { } calendar
+                ? Results.Ok(new
+                {
+                    items = Occurrences(calendar, Utc(timeMin), Utc(timeMax)).Select(e => new
+                    {
+                        id = e.Id,
+                        summary = e.Subject,
+                        location = e.Location,
+                        description = e.Description,
+                        start = GoogleTime(e.Start, e.IsAllDay),
+                        end = GoogleTime(e.End, e.IsAllDay),
+                    }),
+                })
+                : Results.NotFound());
 
         app.MapPost("/EWS/Exchange.asmx", async (HttpRequest request) =>
         {
@@ -100,6 +121,17 @@ public static class StandInServer
         });
         return app;
     }
+
+    private static async ValueTask<object> RequireBearerToken(EndpointFilterInvocationContext context, EndpointFilterDelegate next) =>
+        context.HttpContext.Request.Headers.Authorization.ToString() is var header
+        && header.StartsWith("Bearer ") && header.Length > "Bearer ".Length
+            ? await next(context)
+            : Results.Unauthorized();
+
+    /// <summary>An all-day event has a date, a timed one a UTC date-time.</summary>
+    private static object GoogleTime(DateTime time, bool isAllDay) => isAllDay
+        ? new { date = time.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) }
+        : new { dateTime = Iso(time) };
 
     private static IEnumerable<CalendarEvent> Occurrences(Calendar calendar, DateTime from, DateTime to) =>
         (calendar.Events ?? []).SelectMany(e => e.Occurrences(from, to));

@@ -5,12 +5,17 @@ using System.Globalization;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Logging;
 
-namespace Finkit.ManicTime.Shared
+namespace Finkit.ManicTime.Plugins
 {
     public interface ITranslator
     {
         string GetTranslation(string key);
     }
+}
+
+namespace Finkit.ManicTime.Shared
+{
+    using Finkit.ManicTime.Plugins;
 
     /// <summary>Gives every key back as its own translation.</summary>
     public class Translator : ITranslator

@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Plugins.Timelines;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 {
