@@ -12,6 +12,7 @@ using var loader = new PluginLoader(dataDir, new[]
 {
     typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin).Assembly,
     typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin).Assembly,
+    typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin).Assembly,
     typeof(Plugins.Acrobat.AcrobatRetreiver).Assembly,
     typeof(Plugins.CustomTitle.CustomTitlePlugin).Assembly,
     typeof(Plugins.Socket.SocketDocumentRetreiver).Assembly,

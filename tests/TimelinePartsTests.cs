@@ -2,6 +2,8 @@ using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using ClientPlugins.Timelines.GoogleCalendar;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using ClientPlugins.Timelines.OutlookCalendar;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Finkit.ManicTime.Plugins.Activities;
 using Xunit;
 
@@ -12,7 +14,8 @@ public class TimelinePartsTests
     [Fact]
     public void Parts_RegisterTimelineAndSourceTypes_FetchersLoadersAndWizards()
     {
-        using var host = new TestHost(typeof(ExchangeCalendarPlugin).Assembly, typeof(GoogleCalendarPlugin).Assembly);
+        using var host = new TestHost(typeof(ExchangeCalendarPlugin).Assembly, typeof(GoogleCalendarPlugin).Assembly,
+            typeof(OutlookCalendarPlugin).Assembly);
         var timelines = host.Loader.Timelines;
 
         const string exchange = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
@@ -30,5 +33,12 @@ public class TimelinePartsTests
         Assert.IsType<GoogleCalendarDayViewLoader>(timelines.DayViewLoaders[google]);
         Assert.IsType<AddGoogleCalendarTimelineViewModel>(timelines.AddTimelineViewModelFactories[google]());
         Assert.IsType<SingleGroupActivity>(timelines.Create<Activity>(Assert.IsType<GoogleCalendarTimeline>(timelines.Create(google, ""))));
+
+        const string outlook = OutlookCalendarPlugin.SourceTypeName;
+        Assert.Equal(new[] { timelines.TimelineTypes[OutlookCalendarPlugin.TimelineTypeName] }, timelines.SourceTypes[outlook].TimelineTypes);
+        Assert.IsType<OutlookCalendarActivityFetcher>(timelines.ActivityFetchers[outlook]);
+        Assert.IsType<OutlookCalendarDayViewLoader>(timelines.DayViewLoaders[outlook]);
+        Assert.IsType<AddOutlookCalendarSourceTimelineViewModel>(timelines.AddTimelineViewModelFactories[outlook]());
+        Assert.IsType<SingleGroupActivity>(timelines.Create<Activity>(Assert.IsType<OutlookCalendarTimeline>(timelines.Create(outlook, ""))));
     }
 }

@@ -23,7 +23,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// the source can only create OutlookCalendarTimeline instances.
         /// </summary>
         [Plugin]
-        public void Register(ITranslator translator, TimelineTypes timelineTypes, ISourceTypes sourceTypes)
+        public void Register(ITranslator translator, TimelineTypes timelineTypes, ISourceTypes sourceTypes,
+            ISourceTypeRegistry sourceTypeRegistry, OutlookCalendarActivityFetcher activityFetcher,
+            OutlookCalendarDayViewLoader dayViewLoader,
+            Func<Wizard.AddOutlookCalendarSourceTimelineViewModel> createAddOutlookCalendarSourceTimelineViewModel)
         {
             // The display name is resolved through a lambda each time it is asked for, so it
             // follows the current translation rather than the one at registration.
@@ -44,6 +47,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 () => new OutlookCalendarTimeline(timelineType, TimelineTypeName, TimelineTypeName, t => t.TimelineType.GetDefaultDisplayName()),
                 ".TEXTCLIENTPLUGINS.Timelines.OutlookCalendar.Wizard.AddOutlookCalendarSourceTimelineView",
                 false));
+
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddOutlookCalendarSourceTimelineViewModel);
+            sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, activityFetcher);
+            sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, dayViewLoader);
         }
     }
 
@@ -54,6 +61,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             // Both are singletons, so every timeline shares one loader and one fetcher instance.
             services.AddSingleton<OutlookCalendarDayViewLoader>();
             services.AddSingleton<OutlookCalendarActivityFetcher>();
+            // Transient, so each opening of the add-timeline wizard gets a fresh view model.
+            services.AddTransient<Wizard.AddOutlookCalendarSourceTimelineViewModel>();
         }
     }
 

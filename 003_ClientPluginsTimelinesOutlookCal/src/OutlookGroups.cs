@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.Helpers;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {

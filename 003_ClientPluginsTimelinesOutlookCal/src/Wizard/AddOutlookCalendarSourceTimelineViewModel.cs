@@ -4,20 +4,20 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using ClientPlugins.Timelines.OutlookCalendar.Wizard;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DayStartShifting;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.TimeProviders;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.TimeProviders;
 
 namespace ClientPlugins.Timelines.OutlookCalendar.Wizard;
 
@@ -178,8 +178,7 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
             UseCategories = ((OutlookCalendarTimeline)State.EditedTimeline).UseCategories;
         }
 
-        // No property named "MultipleFolders" is declared in this class.
-        OnPropertyChanged("MultipleFolders");
+        OnPropertyChanged(nameof(MultipleCalendars));
     }
 
     public override Task<bool> CanMoveToNextPage()
@@ -223,9 +222,9 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
             OutlookCalendarTimeline timeline;
             if (State.EditedTimeline == null)
             {
-                timeline = (OutlookCalendarTimeline)timelineFactory.Create("OutlookCalendar", "OutlookCalendar");
+                timeline = (OutlookCalendarTimeline)timelineFactory.Create(OutlookCalendarPlugin.SourceTypeName, OutlookCalendarPlugin.TimelineTypeName);
 
-                timeline.SourceTypeName = "OutlookCalendar";
+                timeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
             }
             else
                 timeline = (OutlookCalendarTimeline)State.EditedTimeline;
