@@ -4,6 +4,7 @@ using ClientPlugins.Timelines.GoogleCalendar;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using ClientPlugins.Timelines.OutlookCalendar;
 using ClientPlugins.Timelines.OutlookCalendar.Wizard;
+using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Xunit;
 
@@ -18,27 +19,28 @@ public class TimelinePartsTests
             typeof(OutlookCalendarPlugin).Assembly);
         var timelines = host.Loader.Timelines;
 
-        const string exchange = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
+        AssertRegistered<ExchangeCalendarActivityFetcher, ExchangeCalendarDayViewLoader, AddExchangeCalendarSourceTimelineViewModel,
+            ExchangeCalendarTimeline>(timelines, ExchangeCalendarLoaderPluginConstants.SourceTypeName);
+        AssertRegistered<GoogleCalendarActivityFetcher, GoogleCalendarDayViewLoader, AddGoogleCalendarTimelineViewModel,
+            GoogleCalendarTimeline>(timelines, GoogleCalendarPlugin.SourceTypeName);
+        AssertRegistered<OutlookCalendarActivityFetcher, OutlookCalendarDayViewLoader, AddOutlookCalendarSourceTimelineViewModel,
+            OutlookCalendarTimeline>(timelines, OutlookCalendarPlugin.SourceTypeName);
+
         Assert.True(timelines.TimelineTypes[ExchangeCalendarLoaderPluginConstants.TimelineTypeName].AllowMultipleInstances);
-        Assert.True(timelines.SourceTypes.ContainsKey(exchange));
-        Assert.IsType<ExchangeCalendarActivityFetcher>(timelines.ActivityFetchers[exchange]);
-        Assert.IsType<ExchangeCalendarDayViewLoader>(timelines.DayViewLoaders[exchange]);
-        Assert.IsType<AddExchangeCalendarSourceTimelineViewModel>(timelines.AddTimelineViewModelFactories[exchange]());
-        Assert.IsType<SingleGroupActivity>(timelines.Create<Activity>(Assert.IsType<ExchangeCalendarTimeline>(timelines.Create(exchange, ""))));
-
-        const string google = GoogleCalendarPlugin.SourceTypeName;
         Assert.True(timelines.TimelineTypes[GoogleCalendarPlugin.TimelineTypeName].AllowMultipleInstances);
-        Assert.True(timelines.SourceTypes.ContainsKey(google));
-        Assert.IsType<GoogleCalendarActivityFetcher>(timelines.ActivityFetchers[google]);
-        Assert.IsType<GoogleCalendarDayViewLoader>(timelines.DayViewLoaders[google]);
-        Assert.IsType<AddGoogleCalendarTimelineViewModel>(timelines.AddTimelineViewModelFactories[google]());
-        Assert.IsType<SingleGroupActivity>(timelines.Create<Activity>(Assert.IsType<GoogleCalendarTimeline>(timelines.Create(google, ""))));
+        Assert.Equal(new[] { timelines.TimelineTypes[OutlookCalendarPlugin.TimelineTypeName] },
+            timelines.SourceTypes[OutlookCalendarPlugin.SourceTypeName].TimelineTypes);
+    }
 
-        const string outlook = OutlookCalendarPlugin.SourceTypeName;
-        Assert.Equal(new[] { timelines.TimelineTypes[OutlookCalendarPlugin.TimelineTypeName] }, timelines.SourceTypes[outlook].TimelineTypes);
-        Assert.IsType<OutlookCalendarActivityFetcher>(timelines.ActivityFetchers[outlook]);
-        Assert.IsType<OutlookCalendarDayViewLoader>(timelines.DayViewLoaders[outlook]);
-        Assert.IsType<AddOutlookCalendarSourceTimelineViewModel>(timelines.AddTimelineViewModelFactories[outlook]());
-        Assert.IsType<SingleGroupActivity>(timelines.Create<Activity>(Assert.IsType<OutlookCalendarTimeline>(timelines.Create(outlook, ""))));
+    /// <summary>The source's fetcher, loader and wizard, and its timelines with their activities.</summary>
+    private static void AssertRegistered<TFetcher, TLoader, TViewModel, TTimeline>(TimelineRegistry timelines, string source)
+    {
+        Assert.True(timelines.SourceTypes.ContainsKey(source));
+        Assert.IsType<TFetcher>(timelines.ActivityFetchers[source]);
+        Assert.IsType<TLoader>(timelines.DayViewLoaders[source]);
+        Assert.IsType<TViewModel>(timelines.AddTimelineViewModelFactories[source]());
+        var timeline = timelines.Create(source, "");
+        Assert.IsType<TTimeline>(timeline);
+        Assert.IsType<SingleGroupActivity>(timelines.Create<Activity>(timeline));
     }
 }
