@@ -113,8 +113,6 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 
         public TimelineRegistry Timelines { get; } = new();
 
-        public IServiceProvider Services => _provider;
-
         public IReadOnlyList<IDocumentRetreiver> DocumentRetreivers { get; }
 
         public IReadOnlyList<IApplicationStatusProvider> StatusProviders { get; }
