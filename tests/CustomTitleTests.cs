@@ -77,7 +77,8 @@ public class CustomTitleTests
             Assert.Equal("b.txt", Document(host, "vim", "b.txt - VIM").DocumentGroupName);
 
             File.WriteAllText(LocalRules(host), "notepad\t(.*) - Notepad\t\t\t\t\t\tChanged");
-            TestHost.WaitFor(() => Document(host, "notepad", "c.txt - Notepad")?.DocumentGroupName == "Changed");
+            var tries = 0;
+            TestHost.WaitFor(() => Document(host, "notepad", $"c{++tries}.txt - Notepad")?.DocumentGroupName == "Changed");
             Assert.Equal("Changed", Document(host, "notepad", "d.txt - Notepad").DocumentGroupName);
         }
         finally

@@ -59,17 +59,19 @@ public class ExchangeCalendarTests : IClassFixture<CalendarServerFixture>
     }
 
     [Fact]
-    public void Legacy_LoginAndPassword_GiveDayEvents_WrongPasswordFails()
+    public void Legacy_LoginAndPassword_GiveEachDaysOwnEvents_WrongPasswordFails()
     {
         using var host = new TestHost(Part);
         var activities = host.Loader.FetchActivities(
-            Timeline(host, "\"Login\":\"user@example.org\",\"Password\":\"secret\""), Monday, Monday);
+            Timeline(host, "\"Login\":\"user@example.org\",\"Password\":\"secret\""), Monday, Monday.AddDays(1));
 
         Assert.Equal(new[]
         {
             ("Standup (Room 1) [Team, Daily]", "Exchange Calendars", 0x808080, "14 09:00", "14 09:15"),
             ("Review", "Exchange Calendars", 0x808080, "14 13:00", "14 14:00"),
             ("Deploy", "Exchange Calendars", 0x808080, "14 22:00", "15 00:00"),
+            ("Deploy", "Exchange Calendars", 0x808080, "15 00:00", "15 02:00"),
+            ("Offsite", "Exchange Calendars", 0x808080, "15 00:00", "16 00:00"),
         }, Summary(activities));
 
         var wrong = Timeline(host, "\"Login\":\"user@example.org\",\"Password\":\"wrong\"");

@@ -194,6 +194,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     continue;
                 }
 
+                // Timed events that do not overlap [from, to] belong to a neighbouring day.
+                if (!e.IsAllDayEvent &&
+                            (e.Start.ToClockLocalTime() >= to || e.End.ToClockLocalTime() <= @from))
+                {
+                    continue;
+                }
+
                 var activity = getNewActivity();
                 activity.SourceId = e.ItemId.Id;
 
@@ -207,8 +214,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 else
                 {
                     // Timed events are clipped to [from, to]. An event running 08:00–10:00 on a
-                    // day starting at 09:00 becomes 09:00–10:00. Events wholly outside still get
-                    // an activity, with start after end.
+                    // day starting at 09:00 becomes 09:00–10:00.
                     activity.StartTime = from > e.Start.ToClockLocalTime() ? from : e.Start.ToClockLocalTime();
                     activity.EndTime = to < e.End.ToClockLocalTime() ? to : e.End.ToClockLocalTime();
                 }

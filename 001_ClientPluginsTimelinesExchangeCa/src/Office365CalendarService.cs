@@ -106,7 +106,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             }
 
             var dayStartShift = this.globalAppSettings.GetSnapshot().GetDayStartShift();
-            return Enumerable.Range(startDate, Math.Max(0, endDate - startDate + 1)).SelectMany(day =>
+            return Enumerable.Range(startDate, endDate - startDate + 1).SelectMany(day =>
                 ExchangeCalendarImporter.GetEvents(
                     calendarTimeline,
                     () => entityFactory.Create<Group>(timeline),

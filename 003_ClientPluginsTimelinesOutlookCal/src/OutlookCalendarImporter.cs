@@ -93,7 +93,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         ? InvokeComMember(namespaceMapi, "GetDefaultFolder", BindingFlags.InvokeMethod, 9) // OlDefaultFolders.olFolderCalendar
                         : InvokeComMember(namespaceMapi, "GetFolderFromID", BindingFlags.InvokeMethod,
                             outlookCalendar.OutlookCalendarId);
-                    var outlookCalendarItems = InvokeComMember(folder, "Items", BindingFlags.InvokeMethod);
+                    var outlookCalendarItems = InvokeComMember(folder, "Items", BindingFlags.GetProperty);
                     // Sorting by start before turning on recurrences is needed for recurring items
                     // to be expanded in the restricted set.
                     InvokeComMember(outlookCalendarItems, "Sort", BindingFlags.InvokeMethod, "[Start]", false);

@@ -71,8 +71,6 @@ namespace Finkit.ManicTime.Client
     public enum LogVerbosityLevel
     {
         Debug,
-        Info,
-        Error,
     }
 
     public static class LogSystem

@@ -68,7 +68,6 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
             Settings.Set(GlobalAppSettings.DataDirName, dataDir);
             var services = new ServiceCollection();
             services.AddSingleton(Settings);
-            services.AddSingleton(Timelines);
             services.AddSingleton<ITimelineTypeRegistry>(Timelines);
             services.AddSingleton<ISourceTypeRegistry>(Timelines);
             services.AddSingleton<ISourceTypes>(Timelines);

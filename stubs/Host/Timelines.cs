@@ -47,12 +47,9 @@ namespace Finkit.ManicTime.Plugins.Timelines
     /// <summary>A timeline keeps its settings in Properties, the form in which they are stored.</summary>
     public class Timeline
     {
-        private readonly Func<Timeline, string> _getDefaultDisplayName;
-
         public Timeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
         {
             TimelineType = timelineType;
-            _getDefaultDisplayName = getDefaultDisplayName;
         }
 
         public ConcurrentDictionary<string, object> Properties { get; } = new();
@@ -73,8 +70,6 @@ namespace Finkit.ManicTime.Plugins.Timelines
 
         public T GetPropertyValueOrDefault<T>(string name) =>
             Properties.TryGetValue(name, out var value) ? ValueConverter.ConvertTo<T>(value) : default;
-
-        public override string ToString() => DisplayName ?? _getDefaultDisplayName(this);
     }
 
     /// <summary>The collection form of timeline type registration.</summary>
@@ -127,7 +122,6 @@ namespace Finkit.ManicTime.Shared.ManicTimeGrammar
     public enum DefaultNodeBehavior
     {
         Include,
-        Exclude,
     }
 }
 
@@ -167,7 +161,6 @@ namespace Finkit.ManicTime.Plugins
 {
     public enum SourceTypeCapability
     {
-        None = 0,
         CanAddTimeline = 1,
     }
 

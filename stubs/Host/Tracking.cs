@@ -69,7 +69,6 @@ namespace ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking
 
     public enum ApplicationStatusPriority
     {
-        SystemDefaults,
         AboveSystemDefaults,
     }
 

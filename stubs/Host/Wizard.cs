@@ -84,16 +84,13 @@ namespace Finkit.ManicTime.Client.Views
         /// <summary>The timeline being edited; null when one is added.</summary>
         public Timeline EditedTimeline { get; set; }
 
-        public List<Timeline> Timelines { get; } = new();
-
-        public void AddTimeline(Timeline timeline) => Timelines.Add(timeline);
+        /// <summary>The client stores the added timeline; the stand-in keeps nothing.</summary>
+        public void AddTimeline(Timeline timeline)
+        {
+        }
 
         public void UpdateTimeline(Timeline timeline)
         {
-            if (!Timelines.Contains(timeline))
-            {
-                Timelines.Add(timeline);
-            }
         }
     }
 }
