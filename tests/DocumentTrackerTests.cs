@@ -42,14 +42,19 @@ public class DocumentTrackerTests(DocumentTrackersFixture fixture) : IClassFixtu
     [Fact]
     public void Socket_KeepsBrowserMessages_ForDocumentsAndStatus()
     {
-        using var client = new WebSocket($"ws://127.0.0.1:{DocumentSocketServer.ServerPort}/");
-        client.Connect();
-        client.Send("{\"ProcessId\":4242,\"ProcessName\":\"chrome\",\"Url\":\"https://example.org/a/page\",\"Title\":\"Page\",\"IsPrivate\":true}");
-        client.Send("{\"ProcessName\":\"Firefox\",\"Url\":\"https://mozilla.org/\",\"IsPrivate\":false}");
-        client.Send("{\"ProcessId\":4343,\"DocumentType\":\"FilePath\",\"Document\":\"/home/user/report.pdf\"}");
-        client.Send("{\"ProcessId\":4444,\"DocumentType\":\"Email\",\"Document\":\"inbox\"}");
         DocumentInfo Document(string name, int id) => host.Loader.GetDocument(new ApplicationInfo { ProcessName = name, ProcessId = id });
-        TestHost.WaitFor(() => Document("x", 4444) != null);
+        // On .NET the library's server closes a connection whose messages arrive while it is still
+        // opening it (it calls Delegate.BeginInvoke there), so the client then connects again.
+        for (var attempt = 0; attempt < 5 && Document("x", 4444) == null; attempt++)
+        {
+            using var client = new WebSocket($"ws://127.0.0.1:{DocumentSocketServer.ServerPort}/");
+            client.Connect();
+            client.Send("{\"ProcessId\":4242,\"ProcessName\":\"chrome\",\"Url\":\"https://example.org/a/page\",\"Title\":\"Page\",\"IsPrivate\":true}");
+            client.Send("{\"ProcessName\":\"Firefox\",\"Url\":\"https://mozilla.org/\",\"IsPrivate\":false}");
+            client.Send("{\"ProcessId\":4343,\"DocumentType\":\"FilePath\",\"Document\":\"/home/user/report.pdf\"}");
+            client.Send("{\"ProcessId\":4444,\"DocumentType\":\"Email\",\"Document\":\"inbox\"}");
+            TestHost.WaitFor(() => Document("x", 4444) != null || client.ReadyState != WebSocketState.Open);
+        }
 
         var url = Document("chrome", 4242);
         Assert.Equal(("example.org", "https://example.org/a/page", "Url", "Page"),
