@@ -45,7 +45,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 () => translator.GetTranslation(SourceTypeTranslationKeys.DetailsKey),
                 new[] {timelineType},
                 () => new OutlookCalendarTimeline(timelineType, TimelineTypeName, TimelineTypeName, t => t.TimelineType.GetDefaultDisplayName()),
-                ".TEXTCLIENTPLUGINS.Timelines.OutlookCalendar.Wizard.AddOutlookCalendarSourceTimelineView",
+                "ClientPlugins.Timelines.OutlookCalendar.Wizard.AddOutlookCalendarSourceTimelineView",
                 false));
 
             sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddOutlookCalendarSourceTimelineViewModel);

@@ -8,8 +8,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
     {
         public AddOutlookCalendarSourceTimelineView()
         {
-            // The view has no content of its own; it only serves as the setup view named by the
-            // source type.
+            // The setup view named by the source type.
             InitializeComponent();
         }
     }
