@@ -67,9 +67,10 @@ namespace ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking
         Private,
     }
 
+    /// <summary>The client's own status providers have priority 0.</summary>
     public enum ApplicationStatusPriority
     {
-        AboveSystemDefaults,
+        AboveSystemDefaults = 1,
     }
 
     public interface IApplicationStatusProvider
