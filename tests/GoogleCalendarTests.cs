@@ -33,17 +33,18 @@ public class GoogleCalendarTests : IClassFixture<CalendarServerFixture>
         .ToArray();
 
     [Fact]
-    public void Activities_NewestDayFirst_LatestEndFirst_GroupPerCalendar()
+    public void Activities_ChosenCalendarsOnly_NewestDayFirst_LatestEndFirst_GroupPerCalendar()
     {
         using var host = SignedInHost();
-        var activities = host.Loader.FetchActivities(Timeline(host, "signed-in"), Monday, Monday.AddDays(1));
+        var timeline = (GoogleCalendarTimeline)Timeline(host, "signed-in");
+        timeline.CalendarsToShow = ["work", "shared"];
+        var activities = host.Loader.FetchActivities(timeline, Monday, Monday.AddDays(1));
 
         Assert.Equal(new[]
         {
             ("Offsite", "Work", 0x3366CC, "15 00:00", "16 00:00", false),
             ("Deploy", "Work", 0x3366CC, "15 00:00", "15 02:00", true),
             ("Deploy", "Work", 0x3366CC, "14 22:00", "15 00:00", true),
-            ("Dentist (Main Street)", "Home", 0xCC3333, "14 16:00", "14 17:00", true),
             ("Review", "Shared", 0, "14 13:00", "14 14:00", true),
             ("Standup (Room 1)", "Work", 0x3366CC, "14 09:00", "14 09:15", true),
         }, Summary(activities));

@@ -26,7 +26,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         /// </summary>
         public string[] CalendarsToShow
         {
-            get => GetPropertyValueOrDefault<string[]>(StringDecoder.GetString(39778));
+            get => GetPropertyValueOrDefault<string[]>(StringDecoder.GetString(39470));
             set => Properties[StringDecoder.GetString(39470)] = value;
         }
 
