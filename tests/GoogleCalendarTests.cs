@@ -1,6 +1,8 @@
 using System.IO;
 using System.Reflection;
 using ClientPlugins.Timelines.GoogleCalendar;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Google.Apis.Auth.OAuth2.Responses;
@@ -66,5 +68,19 @@ public class GoogleCalendarTests : IClassFixture<CalendarServerFixture>
         (results, error) = callbacks.Single(c => c.Results.ContainsKey(signedOut));
         Assert.Null(results[signedOut]);
         Assert.Contains("No stored sign-in", error.GetBaseException().Message);
+    }
+
+    [Fact]
+    public void Wizard_EditedTimelineWhoseCalendarsFailToLoad_ReportsTheError()
+    {
+        using var host = SignedInHost();
+        var wizard = (AddGoogleCalendarTimelineViewModel)host.Loader.Timelines.AddTimelineViewModelFactories[GoogleCalendarPlugin.SourceTypeName]();
+        wizard.State = new TimelineEditorWizardState { EditedTimeline = Timeline(host, "signed-out") };
+
+        wizard.OnViewLoaded(false);
+
+        TestHost.WaitFor(() => wizard.Error != null);
+        Assert.Contains("No stored sign-in", wizard.Error?.Message);
+        Assert.False(wizard.ConnectionSuccessful);
     }
 }

@@ -72,7 +72,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     // With no cached account, FirstOrDefault yields null and MSAL asks for
                     // interaction, which the catch below turns into an interactive sign-in.
                     var result = await publicClient.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault())
-                                .ExecuteAsync();
+                                .ExecuteAsync(cancellationToken);
                     globalCredentials.SetGlobalCredentials(result, cache, "SilentTokenRefresh");
                     publicClient = null;
                 }

@@ -20,8 +20,8 @@ public class RequiredValidationRule : ValidationRule
             valueToValidate = string.Empty;
         }
 
-        // Any text of length 0 or 1 is rejected: "a" fails, "ab" passes.
-        if (valueToValidate.ToString().Length <= 1)
+        // Only empty text is rejected: "" fails, "a" passes.
+        if (valueToValidate.ToString().Length < 1)
         {
             validationResult = new ValidationResult(false, "Please enter a value");
         }

@@ -199,6 +199,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         calendarItem = InvokeComMember(restrictedItems, "GetNext", BindingFlags.InvokeMethod);
                     }
 
+                    Marshal.ReleaseComObject(restrictedItems);
                     Marshal.ReleaseComObject(outlookCalendarItems);
                     Marshal.ReleaseComObject(folder);
                 }

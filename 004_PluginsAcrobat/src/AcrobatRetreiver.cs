@@ -65,7 +65,7 @@ namespace Plugins.Acrobat
           string Protocol = "file://";
           if(filePath.StartsWith(Protocol))
           {
-            filePath = filePath.Substring(Protocol.Length, Protocol.Length) + ":" + filePath.Substring(Protocol.Length * 2);
+            filePath = filePath.Substring(Protocol.Length, 1) + ":" + filePath.Substring(Protocol.Length + 1);
             filePath = filePath.Replace('/', '\\');
             return new DocumentInfo()
             {

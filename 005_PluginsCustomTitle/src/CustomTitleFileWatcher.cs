@@ -147,15 +147,19 @@ public class CustomTitleFileWatcher
 
     private void ModificationWatcher_CreatedOrChangedOrDeletedEventRaised(object sender, FileSystemEventArgs e)
     {
+        bool isWatchedFile;
         lock (_sync)
         {
             // A null watcher means Stop has already run, so events still queued after it are
             // dropped.
-            if (_modificationWatcher != null
-                && string.Compare(e.FullPath, _fileName, StringComparison.OrdinalIgnoreCase) == 0)
-            {
-                RaiseChangedEvent();
-            }
+            isWatchedFile = _modificationWatcher != null
+                && string.Compare(e.FullPath, _fileName, StringComparison.OrdinalIgnoreCase) == 0;
+        }
+
+        // Raised outside the lock: a subscriber may hold its own lock while it calls Stop.
+        if (isWatchedFile)
+        {
+            RaiseChangedEvent();
         }
     }
 

@@ -154,7 +154,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
             Name = Translation.Current["Windows_Sync_Name"];
             Title = Finkit.ManicTime.Common.Localization.Translation.Current["Windows_Sync_Name"];
-            UpdateInterval = "5";
+            UpdateInterval = "300";
 
             HelpTopic = WebTopics.HelpAddExchangeTimeline;
 
@@ -194,12 +194,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             // which changes how the token refresh is asked for.
             isRunningFromView = true;
 
-            TestConnection();
-
-            // The automatic check is started before this line and has not finished yet, so the
-            // button is disabled while it runs. Only a failed check enables it again, through
-            // ConfigurePanels.
+            // The button is disabled before the automatic check starts, so a check that fails at
+            // once still enables it again. Only a failed check does so, through ConfigurePanels.
             TestConnectionCommand.CanExecute = false;
+
+            TestConnection();
         }
 
         private async void TestConnection()
@@ -281,8 +280,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
                 timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["TimelineTypeDisplay_ExchangeCalendar"] : Title;
                 // The interval is read as whole seconds. For example, "300" gives a five-minute
-                // TimeSpan, and a blank value gives 5 seconds.
-                timeline.UpdateInterval = TimeSpan.FromSeconds(string.IsNullOrEmpty(UpdateInterval) ? 5 : int.Parse(UpdateInterval));
+                // TimeSpan, as does a blank value.
+                timeline.UpdateInterval = TimeSpan.FromSeconds(string.IsNullOrEmpty(UpdateInterval) ? 300 : int.Parse(UpdateInterval));
                 timeline.Color = GetTimelineColor();
 
                 // Sign-in fields are only overwritten when the credentials hold a token cache.
@@ -354,10 +353,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         /// </summary>
         protected override void OnCancel()
         {
-            if (cTokenSource is not null)
+            var tokenSource = cTokenSource;
+            if (tokenSource is not null)
             {
-                cTokenSource.Cancel();
-                cTokenSource.Dispose();
+                tokenSource.Cancel();
+                tokenSource.Dispose();
                 base.OnCloseRequested(MessageButtons.Cancel);
             }
         }
@@ -372,11 +372,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             return Application.Current.Dispatcher.Invoke(() =>
             {
-                // A blank or non-integer interval falls back to "5" before saving, so the
+                // A blank or non-integer interval falls back to "300" before saving, so the
                 // int.Parse in ConfigureTimeline gets a value that has already been checked.
                 if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out int _))
                 {
-                    UpdateInterval = "5";
+                    UpdateInterval = "300";
                 }
 
                 if (ConfigureTimeline())

@@ -132,8 +132,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         }
 
         /// <summary>
-        /// async void because it overrides a lifecycle hook; an exception thrown by LoadCalendars
-        /// here is not caught by this method.
+        /// async void because it overrides a lifecycle hook; a failure to load the calendars lands
+        /// in Error, as it does after signing in.
         /// </summary>
         public override async void OnViewLoaded(bool isReloaded)
         {
@@ -145,7 +145,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 // Title.
                 Title = string.IsNullOrEmpty(State.EditedTimeline?.DisplayName) ? Translation.Current["GoogleCalendarConnection"] : State.EditedTimeline.DisplayName;
                 
-                await LoadCalendars();
+                try
+                {
+                    await LoadCalendars();
+                }
+                catch (Exception e)
+                {
+                    Error = e;
+                }
             }
             // Re-authorizing is only offered while adding; an edited timeline keeps the account it
             // was created with.
@@ -162,6 +169,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 // Stored in a field so OnCancel can reach it; it is cleared in finally, which is
                 // what tells OnCancel no sign-in is running.
                 _cancellationTokenSource = new CancellationTokenSource();
+                // An earlier failure no longer counts once the user signs in again.
+                _error = null;
                 await RequestCredentials(_cancellationTokenSource.Token);
             }
             catch (OperationCanceledException)
@@ -265,9 +274,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // edited.
             googleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes(5);
 
-            // CalendarList is null if the calendars were never loaded, which makes this line
-            // throw.
-            var calendarList = CalendarList.Where(x => x.IsChecked).ToArray();
+            // CalendarList is null if the calendars were never loaded; then nothing is selected.
+            var calendarList = CalendarList?.Where(x => x.IsChecked).ToArray() ?? [];
             // Refuses an empty selection and shows the status area again so the error is visible.
             if (!calendarList.Any())
             {
