@@ -4,7 +4,6 @@ using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
@@ -24,23 +23,19 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly GlobalAppSettings _globalAppSettings;
 
         public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory,
-            Office365Credentials credentials, Office365CalendarService office365CalenderService, Finkit.ManicTime.Common.Servers.Repositories.IPE iIpe,
+            Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
             _office365CalenderService = office365CalenderService;
-            _ipeService = iIpe;
+            _ipeService = ipe;
             _globalAppSettings = globalAppSettings;
         }
 
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query,
             DefaultNodeBehavior defaultNodeBehavior)
         {
-            Group Func() => _timelineEntityFactory.Create<Group>(timeline);
-
-            Activity Func1() => _timelineEntityFactory.Create<Activity>(timeline);
-
             // The service result is sorted here by end time before it is yielded; ties keep the
             // service's order because OrderBy is stable.
             foreach (var actvt in _office365CalenderService.GetActivities(

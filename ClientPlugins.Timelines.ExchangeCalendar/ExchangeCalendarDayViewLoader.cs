@@ -4,10 +4,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Helpers;
@@ -20,7 +20,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     /// Loads day-view activities from Office 365 for every requested timeline on a worker thread,
     /// reporting once through the callback.
     /// </summary>
-    public class ExchangeCalendarDayViewLoader : Finkit.ManicTime.Client.Views.DayView.IDayViewLoader
+    public class ExchangeCalendarDayViewLoader : IDayViewLoader
     {
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Credentials _credentials;
@@ -29,7 +29,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly GlobalAppSettings _globalAppSettings;
 
         public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory,
-            Office365Credentials credentials, Office365CalendarService office365CalenderService, Finkit.ManicTime.Common.Servers.Repositories.IPE iIpe,
+            Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE ipe,
             GlobalAppSettings globalAppSettings
         )
 
@@ -37,13 +37,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
             _office365CalenderService = office365CalenderService;
-            _ipeService = iIpe;
+            _ipeService = ipe;
             _globalAppSettings = globalAppSettings;
         }
 
         public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime,
             DateTime toLocalTime,
-            Action<Dictionary<Timeline, global::Finkit.ManicTime.Client.Views.DayView.DayViewLoadResult>, Exception>
+            Action<Dictionary<Timeline, DayViewLoadResult>, Exception>
                 onLoadComplete)
         {
             void Action()
@@ -52,25 +52,21 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 {
                     // Widening by a day on each side lets events that cross midnight show up; for
                     // example, a view of one day asks for the day before through the day after.
-                    var startDate = (int)(fromLocalTime.AddDays(-1)
-                                              .Date) // in case if middle night is displayed we should load more events
+                    var startDate = fromLocalTime.AddDays(-1)
+                        .Date // in case if middle night is displayed we should load more events
                         .DateOfDay();
-                    var endDate = (int)(toLocalTime.AddDays(1)
-                                            .Date) // in case if middle night is displayed we should load more events
+                    var endDate = toLocalTime.AddDays(1)
+                        .Date // in case if middle night is displayed we should load more events
                         .DateOfDay();
 
                     // Every requested timeline gets a key up front, so if the loop throws partway
                     // the callback receives null instead of a partly filled map.
                     var timelines = timelinesWithTimestamps.Keys
                         .ToDictionary(a => a,
-                            _ => (global::Finkit.ManicTime.Client.Views.DayView.DayViewLoadResult)null);
+                            _ => (DayViewLoadResult)null);
 
                     foreach (var timeline in timelinesWithTimestamps.Keys)
                     {
-                        Group Func() => _timelineEntityFactory.Create<Group>(timeline);
-
-                        Activity Func1() => _timelineEntityFactory.Create<Activity>(timeline);
-
                         // The array is built inside the try so that any fetch failure goes to the
                         // catch and is reported through the callback.
                         var activities = _office365CalenderService
@@ -79,7 +75,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                         // Only activities are filled in; the second argument is always an empty
                         // collection and the third always null.
-                        timelines[timeline] = new global::Finkit.ManicTime.Client.Views.DayView.DayViewLoadResult(
+                        timelines[timeline] = new DayViewLoadResult(
                             activities,
                             [],
                             null);

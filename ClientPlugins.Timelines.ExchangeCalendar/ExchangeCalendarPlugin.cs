@@ -96,7 +96,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     // event start exactly. The fetch window spans from-1 to to+1, so without this
                     // check the previous and next day's all-day events would also appear.
                     if (e.IsAllDay &&
-                                @from.GetShiftedTime(dayStartShift) != e.Start.DateTime)
+                                from.GetShiftedTime(dayStartShift) != e.Start.DateTime)
                     {
                         continue;
                     }
@@ -105,7 +105,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     // the shifted day bounds and a null result means the event falls outside the
                     // day, which drops it. All-day events skip that check because they were
                     // already matched above.
-                    var times = CalendarItemService.GetTimes(e, timeZone, @from.GetShiftedTime(dayStartShift), to.GetShiftedTime(dayStartShift));
+                    var times = CalendarItemService.GetTimes(e, timeZone, from.GetShiftedTime(dayStartShift), to.GetShiftedTime(dayStartShift));
                     if (!e.IsAllDay && times == null)
                     {
                         continue;
@@ -189,14 +189,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 // clock time first. A shifted day that doesn't align with midnight never matches,
                 // so all-day events vanish for it.
                 if (e.IsAllDayEvent &&
-                            @from.GetShiftedTime(dayStartShift) != e.Start.ToClockLocalTime())
+                            from.GetShiftedTime(dayStartShift) != e.Start.ToClockLocalTime())
                 {
                     continue;
                 }
 
                 // Timed events that do not overlap [from, to] belong to a neighbouring day.
                 if (!e.IsAllDayEvent &&
-                            (e.Start.ToClockLocalTime() >= to || e.End.ToClockLocalTime() <= @from))
+                            (e.Start.ToClockLocalTime() >= to || e.End.ToClockLocalTime() <= from))
                 {
                     continue;
                 }

@@ -74,7 +74,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     var result = await publicClient.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault())
                                 .ExecuteAsync(cancellationToken);
                     globalCredentials.SetGlobalCredentials(result, cache, "SilentTokenRefresh");
-                    publicClient = null;
                 }
             }
             catch (MsalUiRequiredException)

@@ -220,10 +220,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         private async Task AuthenticateAsync(ExchangeCalendarTimeline timeline, CancellationToken cancellationToken = default)
         {
-            var minutes = 5;
             // Refreshes early when the token expires within five minutes, so a token valid until
             // 12:04 is renewed at 12:00 rather than failing mid-request.
-            if (this.globCredentials.ValidUntilUtc < DateTime.UtcNow.Add(TimeSpan.FromMinutes(minutes)))
+            if (this.globCredentials.ValidUntilUtc < DateTime.UtcNow.Add(TimeSpan.FromMinutes(5)))
             {
                 // With no token cache there is nothing to refresh silently, so a full sign-in is
                 // done instead.

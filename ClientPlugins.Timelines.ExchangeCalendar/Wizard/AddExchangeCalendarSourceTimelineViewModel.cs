@@ -153,7 +153,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             this.office365CalenderService = office365CalenderService;
 
             Name = Translation.Current["Windows_Sync_Name"];
-            Title = Finkit.ManicTime.Common.Localization.Translation.Current["Windows_Sync_Name"];
+            Title = Translation.Current["Windows_Sync_Name"];
             UpdateInterval = "300";
 
             HelpTopic = WebTopics.HelpAddExchangeTimeline;
@@ -183,11 +183,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     credentials.SetGlobalCredentialsFromTimelineOptions(calendarTimeline);
                 }
 
-                var updateInterval = State.EditedTimeline.UpdateInterval;
-                var totalSeconds = updateInterval.TotalSeconds;
                 // Stored as total seconds in the invariant culture, so a 5-minute interval shows
                 // as "300" and parses back the same way on save.
-                UpdateInterval = totalSeconds.ToString(CultureInfo.InvariantCulture);
+                UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString(CultureInfo.InvariantCulture);
             }
 
             // Set before TestConnection so the load-time check is treated as coming from the view,
