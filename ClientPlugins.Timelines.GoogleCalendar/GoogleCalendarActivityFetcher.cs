@@ -44,8 +44,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 					() => timelineEntityFactory.Create<Group>(timeline),
 					() => timelineEntityFactory.Create<Activity>(timeline),
 					googleTimeline.CalendarsToShow,
-					day.AsStartDateTime((TimeSpan)dayStartShift),
-					day.AsEndDateTime((TimeSpan)dayStartShift));
+					day.AsStartDateTime(dayStartShift),
+					day.AsEndDateTime(dayStartShift));
 
 				// Sorting happens per day only, so the latest-ending events lead within each day
 				// while days still run newest first.

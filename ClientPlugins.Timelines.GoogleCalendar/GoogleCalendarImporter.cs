@@ -63,7 +63,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                             var description = b.Description;
                             activity.TooltipDescription =
                                 activity.DisplayName.GetPluginTooltipDescription(description);
-                            activity.Group = @group;
+                            activity.Group = group;
                             activity.DetailsDescription =
                                 activity.DisplayName.GetPluginDetailsDescription(description);
 

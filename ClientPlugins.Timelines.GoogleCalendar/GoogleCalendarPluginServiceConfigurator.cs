@@ -1,4 +1,3 @@
-using ClientPlugins.Timelines.GoogleCalendar;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using ManicTime.GoogleCalendar;
@@ -9,10 +8,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar;
 
 public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
 {
-    private readonly Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager.PluginContext _pluginContext;
+    private readonly PluginContext _pluginContext;
 
     public GoogleCalendarPluginServiceConfigurator(
-        Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager.PluginContext pluginContext)
+        PluginContext pluginContext)
     {
         _pluginContext = pluginContext;
     }
