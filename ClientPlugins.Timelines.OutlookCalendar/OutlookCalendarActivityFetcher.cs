@@ -6,10 +6,8 @@ using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Plugins;
-using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
-using Finkit.ManicTime.Plugins.Timelines;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
@@ -49,9 +47,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     outlookCalendarTimeline.UseCategories,
                     () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
                     () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
-                    WindowsDayStartShiftHelper.AsStartDateTime(day, (TimeSpan)dayStartShift),
-                    WindowsDayStartShiftHelper.AsEndDateTime(day, (TimeSpan)dayStartShift),
-                    (TimeSpan)dayStartShift);
+                    WindowsDayStartShiftHelper.AsStartDateTime(day, dayStartShift),
+                    WindowsDayStartShiftHelper.AsEndDateTime(day, dayStartShift),
+                    dayStartShift);
 
                 // Within one day, the latest ending activity comes first, matching the
                 // newest-first order across days.

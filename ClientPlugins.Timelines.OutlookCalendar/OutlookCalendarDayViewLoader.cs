@@ -54,7 +54,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                 () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
                                 fromLocalTime,
                                 toLocalTime,
-                                (TimeSpan)_globalAppSettings.GetSnapshot().GetDayStartShift());
+                                _globalAppSettings.GetSnapshot().GetDayStartShift());
 
                             // Folders are always empty and the timestamp is null.
                             onLoadComplete(new[] { timeline }.ToDictionary(a => a,

@@ -169,11 +169,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                     : Environment.NewLine + location);
 
                             activity.TooltipDescription = tooltip;
-                            var details = tooltip;
-                            activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(details);
+                            activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(tooltip);
                             // Overwrites the raw tooltip set just above with the formatted one.
                             activity.TooltipDescription =
-                                activity.DisplayName.GetPluginTooltipDescription(details);
+                                activity.DisplayName.GetPluginTooltipDescription(tooltip);
 
                             // All-day items span the whole requested range and are marked
                             // inactive.

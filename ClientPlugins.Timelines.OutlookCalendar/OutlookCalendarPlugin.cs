@@ -56,7 +56,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
     public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
     {
-        public void ConfigureServices(Microsoft.Extensions.DependencyInjection.IServiceCollection services)
+        public void ConfigureServices(IServiceCollection services)
         {
             // Both are singletons, so every timeline shares one loader and one fetcher instance.
             services.AddSingleton<OutlookCalendarDayViewLoader>();
@@ -74,7 +74,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         public string OutlookCalendarId { get; set; }
     }
 
-    public class OutlookCalendarTimeline : Finkit.ManicTime.Plugins.Timelines.Timeline
+    public class OutlookCalendarTimeline : Timeline
     {
         public List<OutlookCalendar> OutlookCalendars
         {
@@ -92,7 +92,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             set => Properties[nameof(UseCategories)] = value;
         }
 
-        public OutlookCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Finkit.ManicTime.Plugins.Timelines.Timeline, string> getDefaultDisplayName)
+        public OutlookCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
             : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
         { }
 

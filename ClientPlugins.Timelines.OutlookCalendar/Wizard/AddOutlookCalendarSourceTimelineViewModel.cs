@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
@@ -248,7 +247,7 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
                 () => timelineEntityFactory.Create<Activity>(timeline),
                 Clock.Now().Date,
                 Clock.Now().AddDays(1).Date,
-                (TimeSpan)globalAppSettings.GetSnapshot(null, false).GetDayStartShift());
+                globalAppSettings.GetSnapshot(null, false).GetDayStartShift());
 
             // The timeline is added or updated only after the test fetch succeeds.
             if (State.EditedTimeline == null)
