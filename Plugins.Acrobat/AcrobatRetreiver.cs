@@ -29,16 +29,16 @@ namespace Plugins.Acrobat
         return _cachedDocumentInfo;
       }
 
-      _cachedDocumentInfo = GetIEDocumentInfo();
+      _cachedDocumentInfo = GetActiveDocumentInfo();
       // The title is stored only after the lookup, so an exception-free null result is cached too.
       _cachedWindowTitle = application.WindowTitle;
       return _cachedDocumentInfo;
 
     }
 
-    DocumentInfo GetIEDocumentInfo()
+    DocumentInfo GetActiveDocumentInfo()
     {
-      object ppUByte = null;
+      object fileName = null;
       object app = null;
       object doc = null;
       object avDoc = null;
@@ -57,8 +57,8 @@ namespace Plugins.Acrobat
         }
 
         doc = InvokeMethod(avDoc, "GetPDDoc", System.Reflection.BindingFlags.InvokeMethod);
-        ppUByte = InvokeMethod(doc, "GetFileName", System.Reflection.BindingFlags.InvokeMethod);
-        object filePathValue = InvokeMethod(ppUByte, "FilePathMember", System.Reflection.BindingFlags.GetProperty);
+        fileName = InvokeMethod(doc, "GetFileName", System.Reflection.BindingFlags.InvokeMethod);
+        object filePathValue = InvokeMethod(fileName, "FilePathMember", System.Reflection.BindingFlags.GetProperty);
         if (filePathValue != null)
         {
           string filePath = filePathValue.ToString();
@@ -84,8 +84,8 @@ namespace Plugins.Acrobat
       {
         // COM objects are released in reverse order of acquisition, each only if it was obtained
         // before any failure.
-        if (ppUByte != null)
-          Marshal.ReleaseComObject(ppUByte);
+        if (fileName != null)
+          Marshal.ReleaseComObject(fileName);
         if (doc != null)
           Marshal.ReleaseComObject(doc);
         if (avDoc != null)
