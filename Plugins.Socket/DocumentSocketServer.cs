@@ -20,17 +20,12 @@ namespace Plugins.Socket
        
         public DocumentSocketServer()
         {
-            int? capacity = null;
-            TimeSpan? lifetime = TimeSpan.FromMinutes(1);
-
-            DocumentCacheById = new LruCache<int?, BrowserMessage>(capacity, lifetime);
+            DocumentCacheById = new LruCache<int?, BrowserMessage>(null, TimeSpan.FromMinutes(1));
             var timer = new Timer {AutoReset = true, Interval = 60000*5};
             timer.Elapsed += Timer_Elapsed;
             timer.Start();
 
-            capacity = null;
-            lifetime = TimeSpan.FromMinutes(1);
-            DocumentCacheByProcessName = new LruCache<string, BrowserMessage>(capacity, lifetime);
+            DocumentCacheByProcessName = new LruCache<string, BrowserMessage>(null, TimeSpan.FromMinutes(1));
             StartServer();
         }
         public static DocumentInfo GetDocument(string processName, int? processId)
@@ -113,14 +108,14 @@ namespace Plugins.Socket
         };
         private static BrowserMessage GetBrowserMessage(string processName, int? processId)
         {
-            var CefSharpDoc = DocumentCacheById.GetValueOrDefault(processId);
+            var browserMessage = DocumentCacheById.GetValueOrDefault(processId);
 
-            if (CefSharpDoc == null)
+            if (browserMessage == null)
             {
                 var possibleOwnerProcess = _mapProcessNames.GetValueOrDefault(processName.ToLower());
-                CefSharpDoc = DocumentCacheByProcessName.GetValueOrDefault(possibleOwnerProcess?.ToLower() ?? processName.ToLower());
+                browserMessage = DocumentCacheByProcessName.GetValueOrDefault(possibleOwnerProcess?.ToLower() ?? processName.ToLower());
             }
-            return CefSharpDoc;
+            return browserMessage;
         }
 
         void Timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
