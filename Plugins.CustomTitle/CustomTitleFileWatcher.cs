@@ -12,10 +12,10 @@ using System.Threading;
 public class CustomTitleFileWatcher
 {
     private readonly object _sync = new();
+    private readonly string _filePath;
     private readonly string _fileName;
-    private readonly string _containingDirectoryName;
+    private readonly string _containingDirectory;
     private readonly string _containingDirectoryParent;
-    private readonly string _containingDirectoryParentParent;
     /// <summary>
     /// Starts as an empty delegate so RaiseChangedEvent can invoke it without a null check, even
     /// with no subscribers.
@@ -63,15 +63,14 @@ public class CustomTitleFileWatcher
 
     public CustomTitleFileWatcher(string path)
     {
-        _fileName = path;
+        _filePath = path;
 
-        // Despite the name, this holds the file name itself, which is the filter for the
-        // modification watcher.
-        _containingDirectoryName = Path.GetFileName(path);
-        _containingDirectoryParent = Path.GetDirectoryName(path)!;
+        // The file name is the filter for the modification watcher.
+        _fileName = Path.GetFileName(path);
+        _containingDirectory = Path.GetDirectoryName(path)!;
         // Watching the grandparent lets a rename of the containing folder be seen. A watcher on
         // that folder cannot report its own rename.
-        _containingDirectoryParentParent = Path.GetDirectoryName(_containingDirectoryParent)!;
+        _containingDirectoryParent = Path.GetDirectoryName(_containingDirectory)!;
     }
 
     public void Start()
@@ -84,7 +83,7 @@ public class CustomTitleFileWatcher
                 // duplicate watchers raising events.
                 Stop();
 
-                _modificationWatcher = new(_containingDirectoryParent, _containingDirectoryName)
+                _modificationWatcher = new(_containingDirectory, _fileName)
                 {
                     IncludeSubdirectories = true,
                     EnableRaisingEvents = true,
@@ -97,7 +96,7 @@ public class CustomTitleFileWatcher
 
                 /* Only watch location rename in one level containing location */
 
-                _renameWatcher = new(_containingDirectoryParentParent)
+                _renameWatcher = new(_containingDirectoryParent)
                 {
                     IncludeSubdirectories = false,
                     EnableRaisingEvents = true,
@@ -153,7 +152,7 @@ public class CustomTitleFileWatcher
             // A null watcher means Stop has already run, so events still queued after it are
             // dropped.
             isWatchedFile = _modificationWatcher != null
-                && string.Compare(e.FullPath, _fileName, StringComparison.OrdinalIgnoreCase) == 0;
+                && string.Compare(e.FullPath, _filePath, StringComparison.OrdinalIgnoreCase) == 0;
         }
 
         // Raised outside the lock: a subscriber may hold its own lock while it calls Stop.
@@ -167,11 +166,11 @@ public class CustomTitleFileWatcher
     {
         // Fires when the containing folder is renamed from or to the watched path and the file
         // exists under the new name, or when the file itself is renamed away.
-        if (string.Compare(e.OldFullPath, _containingDirectoryParent, StringComparison.OrdinalIgnoreCase) == 0
-            && File.Exists(Path.Combine(e.FullPath, _containingDirectoryName))
-            || (string.Compare(e.FullPath, _containingDirectoryParent, StringComparison.OrdinalIgnoreCase) == 0
-            && File.Exists(Path.Combine(e.FullPath, _containingDirectoryName))
-            || string.Compare(e.OldFullPath, _fileName, StringComparison.OrdinalIgnoreCase) == 0))
+        if (string.Compare(e.OldFullPath, _containingDirectory, StringComparison.OrdinalIgnoreCase) == 0
+            && File.Exists(Path.Combine(e.FullPath, _fileName))
+            || (string.Compare(e.FullPath, _containingDirectory, StringComparison.OrdinalIgnoreCase) == 0
+            && File.Exists(Path.Combine(e.FullPath, _fileName))
+            || string.Compare(e.OldFullPath, _filePath, StringComparison.OrdinalIgnoreCase) == 0))
         {
             RaiseChangedEvent();
         }
